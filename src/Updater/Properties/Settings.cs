@@ -1,0 +1,7 @@
+namespace Updater.Properties {
+    internal sealed partial class Settings {
+        
+        public Settings() {
+        }
+    }
+}
