@@ -59,7 +59,7 @@ namespace Updater
             bool res = GetConfigFromFile();
             if (res)
             {
-                CheckUpadte();
+                CheckUpdate();
             }
 
             GenerateEndFile();
@@ -116,7 +116,7 @@ namespace Updater
             }
         }
 
-        public void CheckUpadte()
+        public void CheckUpdate()
         {
             DonwloadInfoLink += GetFileIDFromLink(UPDATE_INFO_LINK);
             DonwloadDataLink += GetFileIDFromLink(UPDATE_DATA_LINK);
@@ -126,7 +126,7 @@ namespace Updater
 
             try
             {
-                StartCheckUpadte();
+                StartCheckUpdate();
             }
             catch (Exception err)
             {
@@ -159,7 +159,7 @@ namespace Updater
             
         }
 
-        private void StartCheckUpadte()
+        private void StartCheckUpdate()
         {
             string content;
             string actual;
