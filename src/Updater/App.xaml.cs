@@ -36,8 +36,8 @@ namespace Updater
         public string UPDATE_DATA_LINK = "";
         public string APPNAME = "CalculMental.exe";
 
-        string DonwloadInfoLink = "https://drive.google.com/uc?export=download&id=";
-        string DonwloadDataLink = "https://drive.google.com/uc?export=download&id=";
+        string DownloadInfoLink = "https://drive.google.com/uc?export=download&id=";
+        string DownloadDataLink = "https://drive.google.com/uc?export=download&id=";
         string RootFolder;
         string TempFolder = @"Temp";
         string TempFolderDownl = @"Temp\New";
@@ -118,11 +118,11 @@ namespace Updater
 
         public void CheckUpdate()
         {
-            DonwloadInfoLink += GetFileIDFromLink(UPDATE_INFO_LINK);
-            DonwloadDataLink += GetFileIDFromLink(UPDATE_DATA_LINK);
+            DownloadInfoLink += GetFileIDFromLink(UPDATE_INFO_LINK);
+            DownloadDataLink += GetFileIDFromLink(UPDATE_DATA_LINK);
 
-            Errors += DonwloadInfoLink + "#";
-            Errors += DonwloadDataLink + "#";
+            Errors += DownloadInfoLink + "#";
+            Errors += DownloadDataLink + "#";
 
             try
             {
@@ -147,7 +147,7 @@ namespace Updater
             try
             {
                 WebClient client = new WebClient();
-                System.IO.Stream stream = client.OpenRead(DonwloadInfoLink);
+                System.IO.Stream stream = client.OpenRead(DownloadInfoLink);
                 System.IO.StreamReader sr = new System.IO.StreamReader(stream);
                 string content = sr.ReadToEnd();
                 return content;
@@ -254,7 +254,7 @@ namespace Updater
 
             //Téléchargement
             WebClient myWebClient = new WebClient();
-            myWebClient.DownloadFile(DonwloadDataLink, temp_file);
+            myWebClient.DownloadFile(DownloadDataLink, temp_file);
             myWebClient.Dispose();
             ZipFile.ExtractToDirectory(temp_file, tempfolderdown);
             File.Delete(temp_file);
