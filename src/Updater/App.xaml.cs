@@ -250,7 +250,7 @@ namespace Updater
             Directory.CreateDirectory(tempfolderdown);
             Directory.CreateDirectory(tempfolderfile);
 
-            string temp_file = $"{tempfolderdown}\\{"Temp.zip"}";
+            string temp_file = $"{tempfolderdown}\\Temp.zip";
 
             //Téléchargement
             WebClient myWebClient = new WebClient();
