@@ -56,8 +56,7 @@ namespace Updater
 
             RootFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            bool res = GetConfigFromFile();
-            if (res)
+            if (GetConfigFromFile())
             {
                 CheckUpdate();
             }
@@ -149,8 +148,7 @@ namespace Updater
                 WebClient client = new WebClient();
                 System.IO.Stream stream = client.OpenRead(DownloadInfoLink);
                 System.IO.StreamReader sr = new System.IO.StreamReader(stream);
-                string content = sr.ReadToEnd();
-                return content;
+                return sr.ReadToEnd();
             }
             catch (Exception e)
             {
